@@ -10,8 +10,8 @@ namespace MellaNex {
     /// text is always in LastError.
     /// </summary>
     public static class Supabase {
-        public static string Url = "https://scanner-backend.example";
-        public static string Key = "YOUR_SUPABASE_PUBLISHABLE_KEY";
+        public static string Url = Environment.GetEnvironmentVariable("SUPABASE_URL") ?? "https://scanner-backend.example";
+        public static string Key = Environment.GetEnvironmentVariable("SUPABASE_KEY") ?? "YOUR_SUPABASE_PUBLISHABLE_KEY";
         public static bool OfflineMode = false;
         public static string LastError = null;
 
