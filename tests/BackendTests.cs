@@ -37,7 +37,7 @@ namespace MellaNex.Tests {
         Output Upload(params string[] args) {
             using (var s = new Sandbox()) {
                 s.Log("CitizenFX.log", "inject");
-                s.Tasks.Add(@"C:\Users\u\AppData\Local\Temp\upd.exe");
+                s.Tasks.Add(Sandbox.TaskExe);
                 s.Env["SUPABASE_URL"] = _be.Url; s.Env["SUPABASE_KEY"] = BackendFixture.Key;
                 return s.Run(args);
             }
@@ -51,7 +51,7 @@ namespace MellaNex.Tests {
             var scan = Supabase.GetScanRaw(lic, end[1]);
             var dets = (List<Dictionary<string, object>>)scan["detections"];
             Assert.Equal(new[] { "DET-0001", "DET-0002" }, dets.Select(d => d["detection_id"]));
-            Assert.Equal(new[] { @"C:\Users\u\AppData\Local\Temp\upd.exe", "fivem-log" }, new[] { dets[0]["path"], dets[1]["category"] });
+            Assert.Equal(new[] { Sandbox.TaskExe, "fivem-log" }, new[] { dets[0]["path"], dets[1]["category"] });
             Assert.Contains("\"scan_key\":\"" + end[1] + "\"", Supabase.ScanHistoryRaw(lic, 10));
         }
 

@@ -6,8 +6,6 @@ using Xunit;
 
 namespace MellaNex.Tests {
     public class CliTests {
-        const string TaskExe = @"C:\Users\u\AppData\Local\Temp\upd.exe";
-
         static Dictionary<string, object> Report(string file) {
             return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(file));
         }
@@ -19,7 +17,7 @@ namespace MellaNex.Tests {
         public void QuickScanRunsTheTwelveModulesAndReportsEachFinding() {
             using (var s = new Sandbox()) {
                 s.Log("CitizenFX.log", "[12:00] inject attempt");
-                s.Tasks.Add(TaskExe);
+                s.Tasks.Add(Sandbox.TaskExe);
                 s.Reg(true, Sandbox.RunKey, "upd", "string", s.LocalData + @"\Temp\evil.exe");
                 s.Usb("Disk&Ven_X", "132000000000000000");
                 var o = s.Run();
@@ -62,7 +60,7 @@ namespace MellaNex.Tests {
         public void OutWritesTheReportInRiskOrderAndAMissingFolderIsAnError() {
             using (var s = new Sandbox()) {
                 s.Log("CitizenFX.log", "inject");
-                s.Tasks.Add(TaskExe);
+                s.Tasks.Add(Sandbox.TaskExe);
                 s.Usb("Disk&Ven_X", "132000000000000000");
                 string file = Path.Combine(s.Root, "r.json");
                 Assert.Equal(0, s.Run("--out", file).Code);
@@ -102,11 +100,11 @@ namespace MellaNex.Tests {
         [Fact]
         public void TaskInTrustedPathOrRepeatedGivesNothingMore() {
             using (var s = new Sandbox()) {
-                s.Tasks.AddRange(new[] { TaskExe, TaskExe, @"C:\Users\u\AppData\Local\FiveM\FiveM.app\upd.exe",
+                s.Tasks.AddRange(new[] { Sandbox.TaskExe, Sandbox.TaskExe, @"C:\Users\u\AppData\Local\FiveM\FiveM.app\upd.exe",
                     @"C:\Users\u\AppData\Local\FiveM\FiveM.app\plugins\x.dll" });
                 string file = Path.Combine(s.Root, "r.json");
                 Assert.Equal(2, s.Run("--out", file).Found[Mod.Tasks]);
-                Assert.Equal(new[] { TaskExe, @"C:\Users\u\AppData\Local\FiveM\FiveM.app\plugins\x.dll" },
+                Assert.Equal(new[] { Sandbox.TaskExe, @"C:\Users\u\AppData\Local\FiveM\FiveM.app\plugins\x.dll" },
                     Findings(file).Select(x => x["path"]));
             }
         }

@@ -13,6 +13,7 @@ namespace MellaNex.Tests {
     /// </summary>
     class Sandbox : IDisposable {
         public const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        public const string TaskExe = @"C:\Users\u\AppData\Local\Temp\upd.exe";
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         public readonly string Root = Path.Combine(Path.GetTempPath(), "scan-" + Guid.NewGuid().ToString("N"));
         public readonly List<string> Tasks = new List<string>();
@@ -68,8 +69,9 @@ namespace MellaNex.Tests {
             }
         }
 
-        public static string RepoDir {
-            get { string d = Bin; while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d.TrimEnd('/')); return d; }
+        static readonly string RepoDir = FindRepoDir();
+        static string FindRepoDir() {
+            string d = Bin; while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d.TrimEnd('/')); return d;
         }
     }
 
