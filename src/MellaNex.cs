@@ -256,7 +256,14 @@ namespace MellaNex
         private static string Unescape(string s)
         {
             if(s==null) return null;
-            return s.Replace("\\\"","\"").Replace("\\\\","\\").Replace("\\n","\n").Replace("\\r","\r").Replace("\\t","\t");
+            var sb = new StringBuilder();
+            for(int i=0;i<s.Length;i++)
+            {
+                // One pass, so the backslash of an escaped backslash never starts another escape.
+                int k = s[i]=='\\' && i+1<s.Length ? "\"\\nrt".IndexOf(s[i+1]) : -1;
+                if(k<0) sb.Append(s[i]); else { sb.Append("\"\\\n\r\t"[k]); i++; }
+            }
+            return sb.ToString();
         }
     }
 
@@ -361,8 +368,8 @@ namespace MellaNex
             "valve","steam","realtek","adobe","oracle","java","apple","symantec","mcafee",
             "kaspersky","eset","avast","avg","bitdefender","malwarebytes",
             "7-zip","winrar","notepad++","visual studio","dotnet","jetbrains",
-            "vmware","virtualbox","citrix","logitech","razer","corsair","asus","msi","gigabyte",
-            "dell","hp","lenovo","sony","epic games","ubisoft","electronic arts","ea ",
+            "vmware","virtualbox","citrix","logitech","razer","corsair","asus","asustek","msi","gigabyte",
+            "dell","hp","lenovo","sony","epic games","ubisoft","electronic arts","ea",
             "activision","blizzard","battlenet","itch.io","overwolf","razer","wireguard","openvpn","cloudflare","github","electron"
         };
 
@@ -438,10 +445,14 @@ namespace MellaNex
         {
             if(string.IsNullOrEmpty(subject)) return false;
             string s = subject.ToLowerInvariant();
-            // This is a substring match on the lowercased subject. For example, "CN=Microsoft
-            // Corporation" matches "microsoft". The entry "ea " keeps its trailing space to narrow
-            // the match.
-            for(int i=0;i<Publishers.Length;i++) if(s.Contains(Publishers[i])) return true;
+            // A name counts only as a whole word of the lowercased subject. For example, "CN=Microsoft
+            // Corporation" matches "microsoft", while "CN=Steamy" does not match "steam".
+            for(int i=0;i<Publishers.Length;i++)
+            {
+                string p = Publishers[i];
+                for(int k=s.IndexOf(p,StringComparison.Ordinal); k>=0; k=s.IndexOf(p,k+1,StringComparison.Ordinal))
+                    if((k==0 || !char.IsLetterOrDigit(s[k-1])) && (k+p.Length==s.Length || !char.IsLetterOrDigit(s[k+p.Length]))) return true;
+            }
             return false;
         }
 
@@ -454,9 +465,9 @@ namespace MellaNex
             if(l.IndexOf("\\fivem\\",StringComparison.Ordinal)>=0)
                 return l.IndexOf("\\plugins\\",StringComparison.Ordinal)<0 &&
                        l.IndexOf("\\data\\cache\\",StringComparison.Ordinal)<0; // sunucu eklentileri hariç
-            // Roots are found anywhere in the path, not only at the start, so D:\Program Files\...
-            // also counts.
-            for(int i=0;i<TrustedRoots.Length;i++) if(l.IndexOf(TrustedRoots[i],StringComparison.Ordinal)>=0) return true;
+            // Roots count only right after the drive letter, on any drive, so D:\Program Files\...
+            // also counts but ...\Downloads\Program Files\... does not.
+            for(int i=0;i<TrustedRoots.Length;i++) if(l.IndexOf(TrustedRoots[i],StringComparison.Ordinal)==2) return true;
             return false;
         }
 
@@ -566,17 +577,13 @@ namespace MellaNex
         public static SigInfo Check(string path)
         {
             if(string.IsNullOrEmpty(path)) return new SigInfo();
-            // Paths that pass TrustedPath are reported valid without any WinTrust call and are
-            // never cached. Subject and Issuer stay null for them, so a publisher check on such a
-            // result never matches.
-            if(Trust.TrustedPath(path)) return new SigInfo{ Valid=true, Status="güvenilir sistem/yol", Trusted=true };
-            // The cache is looked up only after the trusted-path shortcut, and the lock is held
-            // only for the lookup, so two threads may verify the same path at once. The later
-            // write wins.
+            // Paths that pass TrustedPath are verified like any other, and are marked trusted only
+            // once their signature is valid. The lock is held only for the lookup, so two threads
+            // may verify the same path at once. The later write wins.
             lock(_cacheLock) { SigInfo cached; if(_cache.TryGetValue(path,out cached)) return cached; }
 
             var info = new SigInfo();
-            SigInfo result = info;
+            SigInfo result = new SigInfo();
             // Her dosya için ayrı thread — timeout sözleşmesi bozulmasın.
             var t = new System.Threading.Thread(()=>{ try
             {
@@ -608,6 +615,7 @@ namespace MellaNex
                         try { info.Timestamp = cert.NotBefore; } catch {}
                     }
                     catch { }
+                    info.Trusted = Trust.TrustedPath(path);
                 }
             }
             // Timed-out and failed results are cached as well, so the same path is not retried

@@ -614,7 +614,7 @@ namespace MellaNex
         {
             Process[] procs;
             try { procs = Process.GetProcesses(); } catch { return; }
-            foreach (Process p in procs)
+            foreach (Process p in procs) using (p)
             {
                 string pexe = null;
                 // MainModule throws for processes the scanner cannot open, such as elevated or
@@ -966,7 +966,7 @@ namespace MellaNex
             ulong.TryParse(rh, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out r);
             // Deletion takes priority: a record with both flags set counts as deleted only.
             if ((r & 0x00000200) != 0) deleted.Add(name);
-            else if ((r & 0x00040000) != 0) renamed.Add(name);
+            else if ((r & 0x00003000) != 0) renamed.Add(name); // RENAME_OLD_NAME | RENAME_NEW_NAME
         }
 
         // ---------------------------------------------------------------
@@ -1272,6 +1272,8 @@ namespace MellaNex
         {
             if (string.IsNullOrEmpty(cmd)) return null;
             string t = cmd.Trim();
+            // A quoted program path ends at its closing quote; what follows are its arguments.
+            if (t.StartsWith("\"")) { int e = t.IndexOf('"', 1); if (e > 1) return t.Substring(1, e - 1).Trim(); }
             string u = t.Trim('"');
             // If the string contains quotes after the outer ones are trimmed, the text between the
             // first and last quote is returned as the path.
@@ -1314,12 +1316,13 @@ namespace MellaNex
         // .lnk → hedefi çöz (Shell COM, bağımlılıksız)
         private static string ResolveLnk(string lnkPath)
         {
+            object shell = null;
             try
             {
                 // Shell.Application is created through COM late binding. That avoids a
                 // compile-time interop reference, at the cost of reflection calls.
                 Type shellApp = Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8"));
-                object shell = Activator.CreateInstance(shellApp);
+                shell = Activator.CreateInstance(shellApp);
                 object folder = shellApp.InvokeMember("NameSpace", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { Path.GetDirectoryName(lnkPath) });
                 Type folderType = folder.GetType();
                 object item = folderType.InvokeMember("Items", System.Reflection.BindingFlags.InvokeMethod, null, folder, new object[0]);
@@ -1328,10 +1331,10 @@ namespace MellaNex
                 object link = fitem.GetType().InvokeMember("GetLink", System.Reflection.BindingFlags.GetProperty, null, fitem, new object[0]);
                 object pathObj = link.GetType().InvokeMember("Path", System.Reflection.BindingFlags.GetProperty, null, link, new object[0]);
                 string res = pathObj as string;
-                try { System.Runtime.InteropServices.Marshal.ReleaseComObject(shell); } catch { }
                 return res;
             }
             catch { return null; }
+            finally { try { if (shell != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(shell); } catch { } }
         }
 
         private static List<string> ParseCsv(string line)

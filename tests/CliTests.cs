@@ -98,13 +98,13 @@ namespace MellaNex.Tests {
         }
 
         [Fact]
-        public void TaskInTrustedPathOrRepeatedGivesNothingMore() {
+        public void RepeatedTaskGivesNothingMoreAndATrustedPathStillNeedsAValidSignature() {
             using (var s = new Sandbox()) {
                 s.Tasks.AddRange(new[] { Sandbox.TaskExe, Sandbox.TaskExe, @"C:\Users\u\AppData\Local\FiveM\FiveM.app\upd.exe",
                     @"C:\Users\u\AppData\Local\FiveM\FiveM.app\plugins\x.dll" });
                 string file = Path.Combine(s.Root, "r.json");
-                Assert.Equal(2, s.Run("--out", file).Found[Mod.Tasks]);
-                Assert.Equal(new[] { Sandbox.TaskExe, @"C:\Users\u\AppData\Local\FiveM\FiveM.app\plugins\x.dll" },
+                Assert.Equal(3, s.Run("--out", file).Found[Mod.Tasks]);
+                Assert.Equal(new[] { Sandbox.TaskExe, @"C:\Users\u\AppData\Local\FiveM\FiveM.app\upd.exe", @"C:\Users\u\AppData\Local\FiveM\FiveM.app\plugins\x.dll" },
                     Findings(file).Select(x => x["path"]));
             }
         }
@@ -113,7 +113,7 @@ namespace MellaNex.Tests {
         public void SameRunEntryInBothHivesMergesWithRaisedConfidence() {
             using (var s = new Sandbox()) {
                 string exe = s.LocalData + @"\Temp\evil.exe";
-                s.Reg(true, Sandbox.RunKey, "upd", "string", "\"" + exe + "\" /silent");
+                s.Reg(true, Sandbox.RunKey, "upd", "string", "\"" + exe + "\" -silent");
                 s.Reg(false, Sandbox.RunKey, "upd", "string", exe);
                 string file = Path.Combine(s.Root, "r.json");
                 Assert.Equal(2, s.Run("--out", file).Found[Mod.Registry]);

@@ -98,8 +98,10 @@ namespace MellaNex.Tests {
             Assert.True(Trust.TrustedPath(@"D:\Program Files\X\x.exe"));
             Assert.True(Trust.TrustedPath("C:/Windows/System32/x.dll"));
             Assert.False(Trust.TrustedPath(@"C:\Users\u\Downloads\x.exe"));
+            Assert.False(Trust.TrustedPath(@"C:\Users\u\Downloads\Program Files\x.exe"));
             Assert.True(Trust.TrustedPublisher("CN=NVIDIA Corporation, O=NVIDIA"));
             Assert.False(Trust.TrustedPublisher("CN=Unknown Soft"));
+            Assert.False(Trust.TrustedPublisher("CN=Steamy Intelligent Tools"));
             Assert.False(Trust.TrustedPublisher(null));
         }
 
