@@ -73,18 +73,18 @@ namespace MellaNex
         private void InitModules()
         {
             _modules.Clear();
-            Add("fs", "Dosya Sistemi Katmanları");
-            Add("hashsig", "SHA-256 & Dijital İmza");
-            Add("process", "Çalışan Process & Module");
-            Add("registry", "Registry Kalıcılığı");
-            Add("services", "Windows Servisleri");
-            Add("startup", "Başlangıç & Startup");
-            Add("tasks", "Zamanlanmış Görevler");
-            Add("usn", "Silinmiş / Yeniden Ad İzleri");
-            Add("artifact", "Sistem Artifact'leri (Prefetch/Amcache)");
-            Add("logs", "FiveM Logları");
-            Add("usb", "USB / Harici Depolama");
-            Add("correlate", "Kanıt Korelasyonu & Skorlama");
+            Add(Mod.FS, "Dosya Sistemi Katmanları");
+            Add(Mod.HashSig, "SHA-256 & Dijital İmza");
+            Add(Mod.Process, "Çalışan Process & Module");
+            Add(Mod.Registry, "Registry Kalıcılığı");
+            Add(Mod.Services, "Windows Servisleri");
+            Add(Mod.Startup, "Başlangıç & Startup");
+            Add(Mod.Tasks, "Zamanlanmış Görevler");
+            Add(Mod.Usn, "Silinmiş / Yeniden Ad İzleri");
+            Add(Mod.Artifact, "Sistem Artifact'leri (Prefetch/Amcache)");
+            Add(Mod.Logs, "FiveM Logları");
+            Add(Mod.Usb, "USB / Harici Depolama");
+            Add(Mod.Correlate, "Kanıt Korelasyonu & Skorlama");
         }
         private void Add(string id, string name) { _modules.Add(new ModuleStatus(id, name)); }
         private ModuleStatus ModById(string id)
@@ -154,29 +154,29 @@ namespace MellaNex
             // 1) Dosya sistemi (sınırlı)
             if (!_opt.SkipFileWalk)
             {
-                RunModule("fs", "Dosya sistemi taranıyor", progress, 4, 34, () => ScanAllTargets());
-                RunModule("hashsig", "Hash & imza analizi", progress, 34, 46, () => AnalyzeFiles());
+                RunModule(Mod.FS, "Dosya sistemi taranıyor", progress, 4, 34, () => ScanAllTargets());
+                RunModule(Mod.HashSig, "Hash & imza analizi", progress, 34, 46, () => AnalyzeFiles());
             }
             // 2) Process & modüller
-            RunModule("process", "Process & module analizi", progress, 46, 58, () => ScanProcesses());
+            RunModule(Mod.Process, "Process & module analizi", progress, 46, 58, () => ScanProcesses());
             // 3) Registry
-            RunModule("registry", "Registry kalıcılığı kontrol ediliyor", progress, 58, 66, () => ScanRegistry());
+            RunModule(Mod.Registry, "Registry kalıcılığı kontrol ediliyor", progress, 58, 66, () => ScanRegistry());
             // 4) Services
-            RunModule("services", "Windows servisleri taranıyor", progress, 66, 72, () => ScanServices());
+            RunModule(Mod.Services, "Windows servisleri taranıyor", progress, 66, 72, () => ScanServices());
             // 5) Startup
-            RunModule("startup", "Başlangıç öğeleri taranıyor", progress, 72, 77, () => ScanStartup());
+            RunModule(Mod.Startup, "Başlangıç öğeleri taranıyor", progress, 72, 77, () => ScanStartup());
             // 6) Scheduled Tasks
-            RunModule("tasks", "Zamanlanmış görevler taranıyor", progress, 77, 82, () => ScanScheduledTasks());
+            RunModule(Mod.Tasks, "Zamanlanmış görevler taranıyor", progress, 77, 82, () => ScanScheduledTasks());
             // 7) USN Journal
-            RunModule("usn", "Silinmiş dosya izleri (USN)", progress, 82, 88, () => ScanUsn());
+            RunModule(Mod.Usn, "Silinmiş dosya izleri (USN)", progress, 82, 88, () => ScanUsn());
             // 8) Artifacts
-            RunModule("artifact", "Sistem artifact'leri okunuyor", progress, 88, 92, () => ScanArtifacts());
+            RunModule(Mod.Artifact, "Sistem artifact'leri okunuyor", progress, 88, 92, () => ScanArtifacts());
             // 9) FiveM Logs
-            RunModule("logs", "FiveM logları analiz ediliyor", progress, 92, 95, () => ScanFivemLogs());
+            RunModule(Mod.Logs, "FiveM logları analiz ediliyor", progress, 92, 95, () => ScanFivemLogs());
             // 10) USB
-            RunModule("usb", "USB / harici depolama izleri", progress, 95, 97, () => ScanUsb());
+            RunModule(Mod.Usb, "USB / harici depolama izleri", progress, 95, 97, () => ScanUsb());
             // 11) Korelasyon
-            RunModule("correlate", "Kanıt korelasyonu & skorlama", progress, 97, 99, () => Correlate());
+            RunModule(Mod.Correlate, "Kanıt korelasyonu & skorlama", progress, 97, 99, () => Correlate());
 
             Finalize(r);
             // The reported duration uses t0, which is taken before CollectOs, Trust.Load and
@@ -548,7 +548,7 @@ namespace MellaNex
                 // Kesin bilinen hash — SADECE hash cheat/blacklist DB'sinde varsa (imza/yol değil).
                 if (rec.Sha256 != null && (Trust.IsBlacklistedHash(rec.Sha256) || _cheatHashes.Contains(rec.Sha256)))
                 {
-                    Finding f = New(Risk.Critical, "hashsig", "blacklist", "Bilinen hile hash eşleşmesi",
+                    Finding f = New(Risk.Critical, Mod.HashSig, "blacklist", "Bilinen hile hash eşleşmesi",
                         rec.Path, "SHA-256 bilinen FiveM hile veritabanıyla eşleşiyor. Bu güçlü ve doğrulanabilir bir kanıttır.", 95);
                     f.Hash = rec.Sha256;
                     f.Evidence.Add(new Evidence("sha256", rec.Sha256));
@@ -571,7 +571,7 @@ namespace MellaNex
                 {
                     Risk rk = rec.FromUserDir ? Risk.Low : Risk.Info;
                     int cf = rec.FromUserDir ? 32 : 12;
-                    Finding f = New(rk, "hashsig", "file", "İmzasız çalıştırılabilir", rec.Path,
+                    Finding f = New(rk, Mod.HashSig, "file", "İmzasız çalıştırılabilir", rec.Path,
                         "Geçerli dijital imza yok. Tek başına hile kanıtı değildir; diğer bulgularla birleşince anlam kazanır.", cf);
                     f.Evidence.Add(new Evidence("imza", "yok"));
                     f.Evidence.Add(new Evidence("dizin", rec.FromUserDir ? "kullanıcı yazılabilir" : "sistem"));
@@ -582,7 +582,7 @@ namespace MellaNex
                 // Geçerli imza ama bilinmeyen yayıncı → bilgi
                 else if (rec.SigChecked && rec.SigValid && !Trust.TrustedPublisher(rec.SigSubject))
                 {
-                    Finding f = New(Risk.Info, "hashsig", "file", "Bilinmeyen yayıncı imzası", rec.Path,
+                    Finding f = New(Risk.Info, Mod.HashSig, "file", "Bilinmeyen yayıncı imzası", rec.Path,
                         "Geçerli imza fakat bilinen güvenilir yayıncı değil. Bilinmeyen = cheat değildir.", 18);
                     f.Evidence.Add(new Evidence("yayinci", rec.SigSubject ?? "?"));
                     if (rec.Sha256 != null) f.Hash = rec.Sha256;
@@ -596,7 +596,7 @@ namespace MellaNex
                 {
                     if (lower.Contains(CheatTokens[i]))
                     {
-                        Finding f = New(Risk.Low, "fs", "naming", "Şüpheli dosya adı", rec.Path,
+                        Finding f = New(Risk.Low, Mod.FS, "naming", "Şüpheli dosya adı", rec.Path,
                             "Ad kalıbı hile araçlarıyla eşleşiyor. Şüpheli ad = cheat değildir; sadece korelasyon için işaretlenir.", 22);
                         f.Evidence.Add(new Evidence("kalip", CheatTokens[i]));
                         if (rec.Sha256 != null) f.Hash = rec.Sha256;
@@ -653,7 +653,7 @@ namespace MellaNex
                 if (si.TimedOut || si.Trusted || si.Valid) continue;
                 // imzasiz ama guvenilir yayinci path'i → skip
                 if (Trust.FullyTrusted(si.Valid, si.Subject, pexe, null)) continue;
-                Finding f = New(Risk.Medium, "process", "process", "Çalışan imzasız process", pexe,
+                Finding f = New(Risk.Medium, Mod.Process, "process", "Çalışan imzasız process", pexe,
                     "Kullanıcı dizininden imzasız bir process çalışıyor. Dosya bulgusuyla birleşince güçlenir.", 52);
                 f.Evidence.Add(new Evidence("process", p.ProcessName));
                 try { f.Evidence.Add(new Evidence("baslangic", p.StartTime.ToString("yyyy-MM-dd HH:mm:ss"))); } catch { }
@@ -691,7 +691,7 @@ namespace MellaNex
                 if (si.Trusted) continue;
                 // A valid signature from an untrusted publisher is still reported as injection.
                 if (si.Valid && Trust.TrustedPublisher(si.Subject)) continue;
-                Finding f = New(Risk.High, "process", "injection", "FiveM process'ine şüpheli modül", mpath,
+                Finding f = New(Risk.High, Mod.Process, "injection", "FiveM process'ine şüpheli modül", mpath,
                     "FiveM işlemine kullanıcı dizininden imzasız bir modül (DLL/ASI) yüklenmiş. Bu güçlü bir enjeksiyon sinyalidir; tek başına kesin değildir ama korelasyonu yükseltir.", 70);
                 f.Evidence.Add(new Evidence("sahip-process", p.ProcessName));
                 f.Evidence.Add(new Evidence("modul-turu", Path.GetExtension(mpath)));
@@ -745,7 +745,7 @@ namespace MellaNex
                             // ones in any user directory are. Confidence is 74 for unsigned
                             // entries and 56 for signed ones.
                             if (!unsigned && !Trust.InDropZone(exe)) continue;
-                            Finding f = New(Risk.High, "registry", "persistence", "Otomatik başlatma girdisi", exe,
+                            Finding f = New(Risk.High, Mod.Registry, "persistence", "Otomatik başlatma girdisi", exe,
                                 "Kayıt defteri anahtarı, kullanıcı dizinindeki bir dosyayı açılışta başlatıyor. Güçlü kalıcılık sinyali.", unsigned ? 74 : 56);
                             f.Evidence.Add(new Evidence("anahtar", hive + "\\" + k));
                             f.Evidence.Add(new Evidence("deger-adi", v));
@@ -794,7 +794,7 @@ namespace MellaNex
                     if (!unsigned && !Trust.InDropZone(exe)) continue; // signed but not drop zone
                 }
                 catch { continue; }
-                Finding f = New(Risk.Critical, "services", "persistence", "Şüpheli Windows servisi", exe,
+                Finding f = New(Risk.Critical, Mod.Services, "persistence", "Şüpheli Windows servisi", exe,
                     "Windows servisi kullanıcı dizinindeki bir dosyayı çalıştırıyor. Güçlü bir kalıcılık bulgusudur.", unsigned ? 84 : 66);
                 f.Evidence.Add(new Evidence("servis", s.ServiceName));
                 try { f.Evidence.Add(new Evidence("durum", s.Status.ToString())); } catch { }
@@ -834,7 +834,7 @@ namespace MellaNex
                         unsigned = !si.Valid;
                     }
                     catch { continue; }
-                    Finding f = New(Risk.Medium, "startup", "persistence", "Başlangıç klasörü öğesi", q,
+                    Finding f = New(Risk.Medium, Mod.Startup, "persistence", "Başlangıç klasörü öğesi", q,
                         "Başlangıç klasöründe kullanıcı dizininden bir öğe var.", unsigned ? 58 : 42);
                     f.Evidence.Add(new Evidence("baslangic-klasoru", st));
                     AddFinding(f);
@@ -886,7 +886,7 @@ namespace MellaNex
                     catch { }
                     // Each executable path is reported once, even if several tasks point to it.
                     seen.Add(exe);
-                    Finding f = New(Risk.High, "tasks", "persistence", "Zamanlanmış görevde şüpheli hedef", exe,
+                    Finding f = New(Risk.High, Mod.Tasks, "persistence", "Zamanlanmış görevde şüpheli hedef", exe,
                         "Zamanlanmış görev, kullanıcı dizinindeki bir çalıştırılabilir dosyayı tetikliyor.", 68);
                     f.Evidence.Add(new Evidence("kaynak", "Task Scheduler"));
                     AddFinding(f);
@@ -926,7 +926,7 @@ namespace MellaNex
                 }
                 if (del.Count > 0)
                 {
-                    Finding f = New(Risk.Low, "usn", "usn", "Silinmiş çalıştırılabilir izleri", null,
+                    Finding f = New(Risk.Low, Mod.Usn, "usn", "Silinmiş çalıştırılabilir izleri", null,
                         "USN journal'ında silinmiş çalıştırılabilir dosya izleri var. Silinmiş olmak tek başına hile kanıtı değildir.", 28);
                     // Only the first 10 names are listed as evidence; the total line reports the
                     // full count.
@@ -936,7 +936,7 @@ namespace MellaNex
                 }
                 if (ren.Count > 0)
                 {
-                    Finding f = New(Risk.Low, "usn", "usn", "Yeniden adlandırılmış çalıştırılabilir izleri", null,
+                    Finding f = New(Risk.Low, Mod.Usn, "usn", "Yeniden adlandırılmış çalıştırılabilir izleri", null,
                         "USN journal'ında yeniden adlandırma izleri var (dosya değiştirme / saklama sinyali).", 24);
                     int k = 0; foreach (string s in ren) { if (k++ >= 10) break; f.Evidence.Add(new Evidence("yeniden-ad", s)); }
                     f.Evidence.Add(new Evidence("toplam", ren.Count + " kayıt"));
@@ -990,7 +990,7 @@ namespace MellaNex
                             // findings are produced before the loop stops.
                             if (n++ >= 15) break;
                             FileInfo fi = new FileInfo(pfile);
-                            Finding f = New(Risk.Low, "artifact", "prefetch", "Şüpheli Prefetch kaydı", pfile,
+                            Finding f = New(Risk.Low, Mod.Artifact, "prefetch", "Şüpheli Prefetch kaydı", pfile,
                                 "Prefetch, bu dosyanın daha önce çalıştırıldığını gösteriyor. Çalıştırılmış olmak tek başına hile kanıtı değildir.", 26);
                             f.Evidence.Add(new Evidence("calistirildi", fi.Name));
                             f.Evidence.Add(new Evidence("zaman", fi.LastWriteTimeUtc.ToString("yyyy-MM-dd HH:mm:ss")));
@@ -1010,7 +1010,7 @@ namespace MellaNex
                     // The 7-day window is measured against the current UTC time at scan time.
                     if ((DateTime.UtcNow - fi.LastWriteTimeUtc).TotalDays < 7)
                     {
-                        Finding f = New(Risk.Info, "artifact", "amcache", "Amcache güncelliği", ac,
+                        Finding f = New(Risk.Info, Mod.Artifact, "amcache", "Amcache güncelliği", ac,
                             "Amcache son 7 günde güncellenmiş (yeni program çalıştırılmış olabilir). Zayıf sinyal.", 14);
                         f.Evidence.Add(new Evidence("son-yazma", fi.LastWriteTimeUtc.ToString("yyyy-MM-dd HH:mm:ss")));
                         AddFinding(f);
@@ -1031,7 +1031,7 @@ namespace MellaNex
                         if (!IsExec(Path.GetExtension(tgt).ToLowerInvariant())) continue;
                         if (!Trust.InUserDir(tgt)) continue;
                         if (Trust.IsExcludedName(tgt)) continue;
-                        Finding f = New(Risk.Info, "artifact", "recent", "Son kullanılan çalıştırılabilir", tgt,
+                        Finding f = New(Risk.Info, Mod.Artifact, "recent", "Son kullanılan çalıştırılabilir", tgt,
                             "Son kullanılan kısayollar arasında çalıştırılabilir var. Zayıf sinyal.", 16);
                         f.Evidence.Add(new Evidence("kaynak", "Recent"));
                         AddFinding(f);
@@ -1096,7 +1096,7 @@ namespace MellaNex
                 }
                 if (hits.Count > 0)
                 {
-                    Finding f = New(Risk.Medium, "logs", "fivem-log", "FiveM logunda şüpheli kayıt", logPath,
+                    Finding f = New(Risk.Medium, Mod.Logs, "fivem-log", "FiveM logunda şüpheli kayıt", logPath,
                         "FiveM logunda enjeksiyon/hile/crash ipucu içeren kayıtlar var. Log kaydı tek başına kanıt değildir; diğer bulgularla güçlenir.", Math.Min(65, 35 + hits.Count * 6));
                     int k = 0;
                     foreach (string h in hits) { if (k++ >= 6) break; f.Evidence.Add(new Evidence("log", Trunc(h, 140))); }
@@ -1145,7 +1145,7 @@ namespace MellaNex
                             // Devices without a readable InstallDate produce no finding.
                             if (firstConn != DateTime.MinValue)
                             {
-                                Finding f = New(Risk.Info, "usb", "usb", "Harici depolama takılmış", null,
+                                Finding f = New(Risk.Info, Mod.Usb, "usb", "Harici depolama takılmış", null,
                                     "Harici USB depolama cihazı sisteme takılmış. FiveM hileleri USB ile taşınabilir; tek başına kanıt değildir.", 15);
                                 f.Evidence.Add(new Evidence("cihaz", Trunc(friendly ?? dev, 60)));
                                 f.Evidence.Add(new Evidence("ilk-takma", firstConn.ToString("yyyy-MM-dd HH:mm:ss")));
