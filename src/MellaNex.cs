@@ -64,7 +64,7 @@ namespace MellaNex
         public long DurationMs;
         public string ScanMode;
         public int ModulesDone, ModulesTotal;
-        public string ScannerVersion = "1.1";
+        public string ScannerVersion = Program.VERSION;
         public ScanSummary(){ ScanMode="quick"; }
     }
 
@@ -588,7 +588,7 @@ namespace MellaNex
             var t = new System.Threading.Thread(()=>{ try
             {
                 uint rc = VerifyTrust(path);
-                result.Valid = (rc == 0);
+                result.Valid = (rc == ERROR_SUCCESS);
                 result.Status = result.Valid ? "geçerli" : "geçersiz/imzasız";
             }
             catch { result.Valid=false; result.Status="doğrulanamadı"; }});
