@@ -373,7 +373,7 @@ namespace MellaNex
             if (_scanned >= budget) return;
             if (TimeUp()) return;
             // Tam disk: yine de 8 seviye ile sınırlı; FiveM yollarında 8 güvenli.
-            int maxDepth = _opt.FullDisk ? 8 : (IsFiveM(root) ? 8 : 4);
+            int maxDepth = _opt.FullDisk ? 8 : (IsFiveMPath(root) ? 8 : 4);
             if (depth > maxDepth) return;
             // OneDrive/Dropbox/ağ klasörü: hızlı taramada atlanır
             if (depth == 0 && IsSyncOrNetwork(root))
@@ -462,11 +462,6 @@ namespace MellaNex
         private static bool IsFiveMPath(string p)
         {
             return p != null && p.IndexOf("FiveM", StringComparison.OrdinalIgnoreCase) >= 0;
-        }
-
-        private static bool IsFiveM(string root)
-        {
-            return IsFiveMPath(root);
         }
 
         // ---------------------------------------------------------------
