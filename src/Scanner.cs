@@ -247,16 +247,16 @@ namespace MellaNex
         // ---------------------------------------------------------------
         // FS: hedef klasörler (quick vs full disk)
         // ---------------------------------------------------------------
-        public System.Collections.Generic.List<string> DebugTargets()
+        public List<string> DebugTargets()
         {
             // Builds the quick-mode target list without running a scan or touching scanner state.
             ScanOptions q = new ScanOptions(false);
             return BuildTargets(q);
         }
 
-        private System.Collections.Generic.List<string> BuildTargets(ScanOptions opt)
+        private List<string> BuildTargets(ScanOptions opt)
         {
-            var list = new System.Collections.Generic.List<string>();
+            var list = new List<string>();
             string la = Env(Environment.SpecialFolder.LocalApplicationData);
             string ad = Env(Environment.SpecialFolder.ApplicationData);
             string pf = Env(Environment.SpecialFolder.ProgramFiles);
@@ -295,7 +295,7 @@ namespace MellaNex
         /// as a duplicate.
         /// </summary>
         private static string Env(Environment.SpecialFolder sf) { try { return Environment.GetFolderPath(sf); } catch { return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData); } }
-        private static void AddIf(System.Collections.Generic.List<string> list, string p)
+        private static void AddIf(List<string> list, string p)
         {
             // Missing folders and exact duplicates are skipped. The check is case-sensitive and
             // does no normalization, so the same folder spelled differently can appear twice.
@@ -337,7 +337,7 @@ namespace MellaNex
         // ---------------------------------------------------------------
         private void ScanAllTargets()
         {
-            System.Collections.Generic.List<string> targets = BuildTargets(_opt);
+            List<string> targets = BuildTargets(_opt);
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             // canlı tarayıcı üst sınırı: full-disk quick'in 4 katı
@@ -1055,7 +1055,7 @@ namespace MellaNex
             try
             {
                 string la = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                var dirs = new System.Collections.Generic.List<string>();
+                var dirs = new List<string>();
                 AddIf(dirs, Path.Combine(la, "FiveM", "logs"));
                 AddIf(dirs, Path.Combine(la, "FiveM.app", "logs"));
                 AddIf(dirs, Path.Combine(la, "FiveM", "data", "logs"));
