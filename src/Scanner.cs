@@ -235,7 +235,7 @@ namespace MellaNex
                         // Lines are trimmed and lower-cased so they match the lower-case hex
                         // produced by Sha256. Only 64-character lines are kept; other lines are
                         // dropped.
-                        string t = lines[i]; string h = (t ?? "").Trim().ToLowerInvariant();
+                        string h = (lines[i] ?? "").Trim().ToLowerInvariant();
                         // güvenlik: SHA-256 uzunluğunda olmalı
                         if (h.Length == 64) _cheatHashes.Add(h);
                     }
@@ -250,8 +250,7 @@ namespace MellaNex
         public List<string> DebugTargets()
         {
             // Builds the quick-mode target list without running a scan or touching scanner state.
-            ScanOptions q = new ScanOptions(false);
-            return BuildTargets(q);
+            return BuildTargets(new ScanOptions(false));
         }
 
         private List<string> BuildTargets(ScanOptions opt)
@@ -725,8 +724,7 @@ namespace MellaNex
                         if (rk == null) continue;
                         foreach (string v in rk.GetValueNames())
                         {
-                            object o = rk.GetValue(v);
-                            string s = o as string; if (string.IsNullOrEmpty(s)) continue;
+                            string s = rk.GetValue(v) as string; if (string.IsNullOrEmpty(s)) continue;
                             string exe = ExtractExe(s);
                             // Only string values are examined. Non-string values and values
                             // without an executable extension are ignored.
@@ -1319,14 +1317,12 @@ namespace MellaNex
                 Type shellApp = Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8"));
                 shell = Activator.CreateInstance(shellApp);
                 object folder = shellApp.InvokeMember("NameSpace", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { Path.GetDirectoryName(lnkPath) });
-                Type folderType = folder.GetType();
-                object item = folderType.InvokeMember("Items", System.Reflection.BindingFlags.InvokeMethod, null, folder, new object[0]);
+                object item = folder.GetType().InvokeMember("Items", System.Reflection.BindingFlags.InvokeMethod, null, folder, new object[0]);
                 object fitem = item.GetType().InvokeMember("Item", System.Reflection.BindingFlags.InvokeMethod, null, item, new object[] { Path.GetFileName(lnkPath) });
                 // GetLink throws for items that are not shortcuts; the catch turns that into null.
                 object link = fitem.GetType().InvokeMember("GetLink", System.Reflection.BindingFlags.GetProperty, null, fitem, new object[0]);
                 object pathObj = link.GetType().InvokeMember("Path", System.Reflection.BindingFlags.GetProperty, null, link, new object[0]);
-                string res = pathObj as string;
-                return res;
+                return pathObj as string;
             }
             catch { return null; }
             finally { try { if (shell != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(shell); } catch { } }
