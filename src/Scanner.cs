@@ -387,44 +387,41 @@ namespace MellaNex
             // the cap in one folder are never looked at.
             int filesHere = depth >= 2 ?  800 : depth == 1 ? 2500 : 20000; // seviyeye göre bütçe
             int done = 0;
-            if (files != null)
+            int fcount = 0;
+            foreach (string f in files)
             {
-                int fcount = 0;
-                foreach (string f in files)
+                if (_scanned >= budget) break;
+                // birkaç yüz dosyada bir zaman aşımı denetimi; bütçe denetimi dosya başına
+                if ((++fcount & 127) == 0 && TimeUp()) break;
+
+                // canlı ilerleme: her 400 dosyada bir modül detayını gerçek taranan sayısı + tahmini yüzde
+                if (OnLive != null && (++_liveTick) % 400 == 0)
                 {
-                    if (_scanned >= budget) break;
-                    // birkaç yüz dosyada bir zaman aşımı denetimi; bütçe denetimi dosya başına
-                    if ((++fcount & 127) == 0 && TimeUp()) break;
-
-                    // canlı ilerleme: her 400 dosyada bir modül detayını gerçek taranan sayısı + tahmini yüzde
-                    if (OnLive != null && (++_liveTick) % 400 == 0)
-                    {
-                        // The live percentage maps progress onto the 4-33 band of the fs module.
-                        // For example, 6000 of 12000 gives 4+15 = 19.
-                        int pct = 4 + (int)(30.0 * _scanned / Math.Max(1, _liveBudget));
-                        if (pct > 33) pct = 33;
-                        try { OnLive(root, _scanned, pct); } catch { }
-                    }
-                    if (done >= filesHere) break;
-                    // Files already reached through another target are skipped before counting, so
-                    // _scanned counts distinct paths.
-                    if (!seen.Add(f)) continue;
-                    // _scanned counts every distinct file visited, including ones not recorded.
-                    // The cap therefore limits files touched, not records kept.
-                    _scanned++;
-                    done++;
-
-                    string ext = Path.GetExtension(f).ToLowerInvariant();
-                    bool exec = IsExec(ext);
-                    bool fivem = IsFiveMPath(f);
-
-                    // yalnız çalıştırılabilir veya FiveM dosyaları kaydedilir
-                    if (!exec && !fivem) continue;
-                    if (Trust.IsExcludedName(f)) continue;
-
-                    FileRecord rec = ReadRecord(f, exec, fivem);
-                    if (rec != null) _files.Add(rec);
+                    // The live percentage maps progress onto the 4-33 band of the fs module.
+                    // For example, 6000 of 12000 gives 4+15 = 19.
+                    int pct = 4 + (int)(30.0 * _scanned / Math.Max(1, _liveBudget));
+                    if (pct > 33) pct = 33;
+                    try { OnLive(root, _scanned, pct); } catch { }
                 }
+                if (done >= filesHere) break;
+                // Files already reached through another target are skipped before counting, so
+                // _scanned counts distinct paths.
+                if (!seen.Add(f)) continue;
+                // _scanned counts every distinct file visited, including ones not recorded.
+                // The cap therefore limits files touched, not records kept.
+                _scanned++;
+                done++;
+
+                string ext = Path.GetExtension(f).ToLowerInvariant();
+                bool exec = IsExec(ext);
+                bool fivem = IsFiveMPath(f);
+
+                // yalnız çalıştırılabilir veya FiveM dosyaları kaydedilir
+                if (!exec && !fivem) continue;
+                if (Trust.IsExcludedName(f)) continue;
+
+                FileRecord rec = ReadRecord(f, exec, fivem);
+                if (rec != null) _files.Add(rec);
             }
 
             // Subfolders per folder are capped at 120, 60 or 24 depending on depth, taken in
@@ -433,22 +430,19 @@ namespace MellaNex
             int maxCh = depth >= 3 ? 24 : depth == 2 ? 60 : 120;
             string[] dirs = EnumDirsWithTimeout(root, 3000);
             if (dirs == null) return;
-            if (dirs != null)
+            int ch = 0;
+            foreach (string d in dirs)
             {
-                int ch = 0;
-                foreach (string d in dirs)
-                {
-                    if (_scanned >= budget) break;
-                    if (TimeUp()) break;
-                    if (ch >= maxCh) break;
-                    string name = Path.GetFileName(d);
-                    if (name.Equals("node_modules", StringComparison.OrdinalIgnoreCase)) continue;
-                    if (name.Equals("WinSxS", StringComparison.OrdinalIgnoreCase)) continue;
-                    if (name.Equals("$Recycle.Bin", StringComparison.OrdinalIgnoreCase)) continue;
-                    if (name.Equals("System Volume Information", StringComparison.OrdinalIgnoreCase)) continue;
-                    ch++;
-                    Walk(d, seen, depth + 1, budget);
-                }
+                if (_scanned >= budget) break;
+                if (TimeUp()) break;
+                if (ch >= maxCh) break;
+                string name = Path.GetFileName(d);
+                if (name.Equals("node_modules", StringComparison.OrdinalIgnoreCase)) continue;
+                if (name.Equals("WinSxS", StringComparison.OrdinalIgnoreCase)) continue;
+                if (name.Equals("$Recycle.Bin", StringComparison.OrdinalIgnoreCase)) continue;
+                if (name.Equals("System Volume Information", StringComparison.OrdinalIgnoreCase)) continue;
+                ch++;
+                Walk(d, seen, depth + 1, budget);
             }
         }
 
