@@ -1,5 +1,3 @@
-using System.ServiceProcess;
-
 namespace MellaNex {
     /// <summary>
     /// Module id strings used in the WACM progress lines and in the module status JSON.
